@@ -250,7 +250,7 @@ namespace Acoustics
                     return 1.0f / 39.3700787402f;
 
                 case LengthUnit.LU_METER:
-                    return 1000.0f;
+                    return 1.0f;
 
                 case LengthUnit.LU_MILLIMETER:
                     return 1.0f / 1000.0f;
