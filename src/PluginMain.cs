@@ -168,6 +168,14 @@ namespace Acoustics
             return System.Text.Encoding.UTF8.GetString(bytes);
         }
 
+        /// <summary>
+        /// A field of the CSV file in quotes, with each quote inside it doubled.
+        /// </summary>
+        private static string Quote(string field)
+        {
+            return "\"" + field?.Replace("\"", "\"\"") + "\"";
+        }
+
         private byte[] HexStringToBytes(string pHexString)
         {
             // Odd length returns an empty array rather than failing; a non-hex character still
@@ -523,32 +531,31 @@ namespace Acoustics
 			// write CSV file
 			try
 			{
-				// The whole write is wrapped in a catch, so a bad path or I/O error leaves no file
-				// and no message.
+				// A bad path or I/O error is reported to the user by the catch below.
 				using (StreamWriter writer = new StreamWriter(filename))
 				{
 					writer.WriteLine("VERSION;" + CSV_VERSION.ToString());
                     writer.WriteLine();
 
                     writer.WriteLine("PROJECT_INFO_BEGIN");
-                    // Field values are quoted but embedded quotes are not escaped.
-                    if (!String.IsNullOrEmpty(proj_info.title))        writer.WriteLine("X3G_DOCUMENT_TITLE;\"" + proj_info.title + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.subject))      writer.WriteLine("X3G_DOCUMENT_SUBJECT;\"" + proj_info.subject + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.author))       writer.WriteLine("X3G_DOCUMENT_AUTHOR;\"" + proj_info.author + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.keywords))     writer.WriteLine("X3G_DOCUMENT_KEYWORDS;\"" + proj_info.keywords + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.description))  writer.WriteLine("X3G_DOCUMENT_DESCRIPTION;\"" + proj_info.description + "\"");
+                    // Field values are quoted, embedded quotes doubled.
+                    if (!String.IsNullOrEmpty(proj_info.title))        writer.WriteLine("X3G_DOCUMENT_TITLE;" + Quote(proj_info.title));
+                    if (!String.IsNullOrEmpty(proj_info.subject))      writer.WriteLine("X3G_DOCUMENT_SUBJECT;" + Quote(proj_info.subject));
+                    if (!String.IsNullOrEmpty(proj_info.author))       writer.WriteLine("X3G_DOCUMENT_AUTHOR;" + Quote(proj_info.author));
+                    if (!String.IsNullOrEmpty(proj_info.keywords))     writer.WriteLine("X3G_DOCUMENT_KEYWORDS;" + Quote(proj_info.keywords));
+                    if (!String.IsNullOrEmpty(proj_info.description))  writer.WriteLine("X3G_DOCUMENT_DESCRIPTION;" + Quote(proj_info.description));
 
-                    if (!String.IsNullOrEmpty(proj_info.customer_number))       writer.WriteLine("X3G_CUSTOMER_NUMBER;\"" + proj_info.customer_number + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.customer_company))      writer.WriteLine("X3G_CUSTOMER_COMPANY;\"" + proj_info.customer_company + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.customer_salutation))   writer.WriteLine("X3G_CUSTOMER_SALUTATION;\"" + proj_info.customer_salutation + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.customer_firstname))    writer.WriteLine("X3G_CUSTOMER_FIRSTNAME;\"" + proj_info.customer_firstname + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.customer_lastname))     writer.WriteLine("X3G_CUSTOMER_LASTNAME;\"" + proj_info.customer_lastname + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.customer_street))       writer.WriteLine("X3G_CUSTOMER_STREET;\"" + proj_info.customer_street + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.customer_postalcode))   writer.WriteLine("X3G_CUSTOMER_POSTALCODE;\"" + proj_info.customer_postalcode + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.customer_city))         writer.WriteLine("X3G_CUSTOMER_CITY;\"" + proj_info.customer_city + "\"");
+                    if (!String.IsNullOrEmpty(proj_info.customer_number))       writer.WriteLine("X3G_CUSTOMER_NUMBER;" + Quote(proj_info.customer_number));
+                    if (!String.IsNullOrEmpty(proj_info.customer_company))      writer.WriteLine("X3G_CUSTOMER_COMPANY;" + Quote(proj_info.customer_company));
+                    if (!String.IsNullOrEmpty(proj_info.customer_salutation))   writer.WriteLine("X3G_CUSTOMER_SALUTATION;" + Quote(proj_info.customer_salutation));
+                    if (!String.IsNullOrEmpty(proj_info.customer_firstname))    writer.WriteLine("X3G_CUSTOMER_FIRSTNAME;" + Quote(proj_info.customer_firstname));
+                    if (!String.IsNullOrEmpty(proj_info.customer_lastname))     writer.WriteLine("X3G_CUSTOMER_LASTNAME;" + Quote(proj_info.customer_lastname));
+                    if (!String.IsNullOrEmpty(proj_info.customer_street))       writer.WriteLine("X3G_CUSTOMER_STREET;" + Quote(proj_info.customer_street));
+                    if (!String.IsNullOrEmpty(proj_info.customer_postalcode))   writer.WriteLine("X3G_CUSTOMER_POSTALCODE;" + Quote(proj_info.customer_postalcode));
+                    if (!String.IsNullOrEmpty(proj_info.customer_city))         writer.WriteLine("X3G_CUSTOMER_CITY;" + Quote(proj_info.customer_city));
 
-                    if (!String.IsNullOrEmpty(proj_info.contact_name))  writer.WriteLine("X3G_CONTACT_NAME;\"" + proj_info.contact_name + "\"");
-                    if (!String.IsNullOrEmpty(proj_info.contact_phone)) writer.WriteLine("X3G_CONTACT_PHONE;\"" + proj_info.contact_phone + "\"");
+                    if (!String.IsNullOrEmpty(proj_info.contact_name))  writer.WriteLine("X3G_CONTACT_NAME;" + Quote(proj_info.contact_name));
+                    if (!String.IsNullOrEmpty(proj_info.contact_phone)) writer.WriteLine("X3G_CONTACT_PHONE;" + Quote(proj_info.contact_phone));
 
                     writer.WriteLine("PROJECT_INFO_END");
                     writer.WriteLine();
@@ -570,10 +577,10 @@ namespace Acoustics
 						string line = "DATA_ROW_" + (i + 1).ToString();
 						StringBuilder rowdata = new StringBuilder();
 						rowdata.Append(line);
-						rowdata.Append(";\"" + categories[i] + "\"");
-						rowdata.Append(";\"" + materials[i] + "\"");
-						rowdata.Append(";\"" + matzes[i] + "\"");
-						rowdata.Append(";\"" + material_labels[i] + "\"");
+						rowdata.Append(";" + Quote(categories[i]));
+						rowdata.Append(";" + Quote(materials[i]));
+						rowdata.Append(";" + Quote(matzes[i]));
+						rowdata.Append(";" + Quote(material_labels[i]));
 						rowdata.Append(";" + areaString[i]);
 						for (int k = 0; k < 6; k++)
 						{
@@ -589,7 +596,10 @@ namespace Acoustics
 					writer.Close();
 				}
 			}
-			catch { }
+			catch (Exception e)
+			{
+				X3gApp.PopUpNotification("The acoustics file could not be written: " + e.Message);
+			}
 		}
 	}
 }

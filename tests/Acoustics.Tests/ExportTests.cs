@@ -85,6 +85,29 @@ namespace Acoustics.Tests
             Assert.Equal(expected, File.ReadAllText(file));
         }
 
+        [Fact]
+        public void ExportTellsTheUserWhenTheFileCannotBeWritten()
+        {
+            NewDocument(LengthUnit.LU_METER);
+            string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "missing", "room.csv");
+            var plugin = new PluginMain();
+
+            var output = new StringWriter();
+            TextWriter console = Console.Out;
+            Console.SetOut(output);
+            try
+            {
+                CallPrivate(plugin, "AcousticsExport", CallPrivate(plugin, "HexStringToBytes", RoomData.Hex(file, 2.5f, 40f, Square)));
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.StartsWith("The acoustics file could not be written: ", output.ToString());
+            Assert.False(File.Exists(file));
+        }
+
         [Theory]
         [InlineData(LengthUnit.LU_NONE, 1.0)]
         [InlineData(LengthUnit.LU_MILLIMETER, 0.001)]
