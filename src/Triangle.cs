@@ -71,7 +71,7 @@ namespace Acoustics
 
         public bool HasVertex(GeVec3f vertex)
         {
-			return HasVertex(vertex, 0.000001f);
+			return HasVertex(vertex, MathCalc.EPSILON);
         }
 
 		public bool HasVertex(GeVec3f vertex, float tol)
