@@ -235,7 +235,7 @@ namespace Acoustics
             return s.StartsWith("72_BRAMETRA_ROOM5_ACOUSTICS_");
         }
 
-        private bool IsAcouticLayer(string layerName) {
+        private bool IsAcousticLayer(string layerName) {
             string s = layerName.ToUpperInvariant();
             return AcousticLayerRegex.IsMatch(s);
         }
@@ -359,10 +359,10 @@ namespace Acoustics
             float roomVolume = reader.ReadSingle();
 
             // Only the last vertex z is kept as the floor height; the outline is assumed flat.
-            int layerCount = reader.ReadInt32();
+            int layerVertexCount = reader.ReadInt32();
 			var layerPolygon = new System.Collections.Generic.List<GeVec3f>();
             float layerZ = 0f;
-            for (int i = 0; i < layerCount; i++)
+            for (int i = 0; i < layerVertexCount; i++)
             {
                 GeVec3f vertex = ReadVec3f(reader);
 				layerPolygon.Add(vertex);
