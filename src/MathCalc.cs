@@ -115,7 +115,7 @@ namespace Acoustics
         public static bool LesserEqual(float p1, float p2)
         {
             // Inclusive comparison that also accepts p1 slightly above p2 by less than EPSILON.
-            return p1 <= p2 || MathCalc.Equal(p1, p2);
+            return p1 <= p2 || Equal(p1, p2);
         }
 
         public static bool GreaterEqual(float p1, float p2)

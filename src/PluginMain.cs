@@ -165,7 +165,7 @@ namespace Acoustics
         {
             int length = reader.ReadInt32();
             byte[] bytes = reader.ReadBytes(length);
-            return System.Text.Encoding.UTF8.GetString(bytes);
+            return Encoding.UTF8.GetString(bytes);
         }
 
         /// <summary>
@@ -293,7 +293,7 @@ namespace Acoustics
 
                 ZipArchive archive = new ZipArchive(memStream, ZipArchiveMode.Read);
                 ZipArchiveEntry entry = archive.GetEntry("id.txt");
-                StreamReader reader = new StreamReader(entry.Open(), System.Text.Encoding.UTF8);
+                StreamReader reader = new StreamReader(entry.Open(), Encoding.UTF8);
                 return reader.ReadToEnd();
             } catch {
                 // not a matz or metadata retrieval failed
@@ -305,8 +305,8 @@ namespace Acoustics
 		{
 			// collect layers
 
-			System.Collections.Generic.IList<string> layers = Document.Layers.GetAllLayerNames();
-			System.Collections.Generic.List<string> acoustic_layers = new System.Collections.Generic.List<string>();
+			IList<string> layers = Document.Layers.GetAllLayerNames();
+			List<string> acoustic_layers = new List<string>();
 
 			foreach (string layer in layers) 
 			{
@@ -316,7 +316,7 @@ namespace Acoustics
 				}
 			}			
 
-			X3g.Plugin.GeComponent furniture = Geometry.GetGeometryOnLayers(acoustic_layers.AsReadOnly(), GeometryCollectFlags.GCF_POLYGONMESH | GeometryCollectFlags.GCF_SOLIDS | GeometryCollectFlags.GCF_ATTACHPROPERTIES, null);
+			GeComponent furniture = Geometry.GetGeometryOnLayers(acoustic_layers.AsReadOnly(), GeometryCollectFlags.GCF_POLYGONMESH | GeometryCollectFlags.GCF_SOLIDS | GeometryCollectFlags.GCF_ATTACHPROPERTIES, null);
 
 			Dictionary<AreaDictKey, float> areas = new Dictionary<AreaDictKey, float>();
             // Read order below must match the producer exactly: filename, ceiling height, volume,
@@ -360,7 +360,7 @@ namespace Acoustics
 
             // Only the last vertex z is kept as the floor height; the outline is assumed flat.
             int layerVertexCount = reader.ReadInt32();
-			var layerPolygon = new System.Collections.Generic.List<GeVec3f>();
+			var layerPolygon = new List<GeVec3f>();
             float layerZ = 0f;
             for (int i = 0; i < layerVertexCount; i++)
             {
@@ -372,7 +372,7 @@ namespace Acoustics
             }
 
 			// convert for triangle test
-			var layerPolygon2 = new System.Collections.Generic.List<GeVec2f>();
+			var layerPolygon2 = new List<GeVec2f>();
 			foreach (var vertex in layerPolygon) layerPolygon2.Add(new GeVec2f(vertex.x, vertex.y));
 			// The outline reduced to x/y for the point-in-polygon test on furniture vertices.
 			GeVec2f[] roomPolygon = layerPolygon2.ToArray();
@@ -574,9 +574,8 @@ namespace Acoustics
 					for (int i = 0; i < areas_count; i++)
 					{
 						// Row numbers start at 1 and follow dictionary enumeration order.
-						string line = "DATA_ROW_" + (i + 1).ToString();
 						StringBuilder rowdata = new StringBuilder();
-						rowdata.Append(line);
+						rowdata.Append("DATA_ROW_" + (i + 1).ToString());
 						rowdata.Append(";" + Quote(categories[i]));
 						rowdata.Append(";" + Quote(materials[i]));
 						rowdata.Append(";" + Quote(matzes[i]));
