@@ -92,19 +92,10 @@ namespace Acoustics.Tests
             string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "missing", "room.csv");
             var plugin = new PluginMain();
 
-            var output = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                CallPrivate(plugin, "AcousticsExport", CallPrivate(plugin, "HexStringToBytes", RoomData.Hex(file, 2.5f, 40f, Square)));
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            string output = ConsoleOutput.Of(() =>
+                CallPrivate(plugin, "AcousticsExport", CallPrivate(plugin, "HexStringToBytes", RoomData.Hex(file, 2.5f, 40f, Square))));
 
-            Assert.StartsWith("The acoustics file could not be written: ", output.ToString());
+            Assert.StartsWith("The acoustics file could not be written: ", output);
             Assert.False(File.Exists(file));
         }
 

@@ -19,19 +19,9 @@ namespace Acoustics.Tests
             string room = RoomData.Hex(file, 2.5f, 40f, square,
                 ("Floor", "Parquet", new[] { square[0], square[1], square[2] }));
 
-            var output = new StringWriter();
-            TextWriter console = Console.Out;
-            Console.SetOut(output);
-            try
-            {
-                plugin.X3gAction("x3g::brametra::acoustics::AcousticsExport", room);
-            }
-            finally
-            {
-                Console.SetOut(console);
-            }
+            string output = ConsoleOutput.Of(() => plugin.X3gAction("x3g::brametra::acoustics::AcousticsExport", room));
 
-            Assert.Equal("No license for this action." + Environment.NewLine, output.ToString());
+            Assert.Equal("No license for this action." + Environment.NewLine, output);
             Assert.False(File.Exists(file));
         }
     }
